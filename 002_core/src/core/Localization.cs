@@ -1,0 +1,3 @@
+namespace TalneTec.Core;
+
+public enum DesktopLang { Vi, En, Zh, Es, PtBr, Fr, Ko, Id, ZhHant, Pl }

@@ -1,0 +1,3 @@
+namespace TalneTec.Core;
+
+public enum UpdateError { BadFormat, BadSignature, WrongChannel, UntrustedUrl, NotSupportedOs }
