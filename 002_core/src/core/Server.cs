@@ -11,7 +11,7 @@ public static class Server
     /// Bu meta paketin bağlanacağı sunucu adresi. Build-time sabit; sunucu
     /// taşınırsa yalnız burası güncellenir.
     /// </summary>
-    public static Uri BaseUrl => new("https://api.sync-service.example");
+    public static Uri BaseUrl => new(Environment.GetEnvironmentVariable("TALNETEC_API_URL") is { Length: > 0 } url ? url : "https://api.sync-service.example");
 
     public static Uri WebSocketUrl(IDictionary<string, string> query)
     {

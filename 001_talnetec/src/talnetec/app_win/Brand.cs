@@ -29,13 +29,13 @@ public static class Brand
     public static Font Body => UiTokens.Font(10.5f, FontStyle.Regular);
     public static Font Big => UiTokens.Font(36, FontStyle.Bold);
 
-    public static Button Button(string text, bool filled = true, Color? tint = null, bool outlined = false)
+    public static Button Button(string text, bool filled = true, Color? accent = null, bool outlined = false, bool dark = false)
     {
-        var accent = tint ?? Coral;
+        var tint = accent ?? (dark ? Ink : Coral);
         Color rest, restFore, fore;
         // Soft background and text color for unfilled buttons.
-        rest = accent == Coral ? CoralTint : accent == Green ? Mint : Cream;
-        fore = accent == Coral ? CoralDark : accent;
+        rest = tint == Coral ? CoralTint : tint == Green ? Mint : Cream;
+        fore = tint == Coral ? CoralDark : tint;
         var b = new Button
         {
             AutoSize = false,
@@ -44,7 +44,7 @@ public static class Brand
             Text = text,
             FlatStyle = FlatStyle.Flat,
             Font = UiTokens.Font(10.5f, FontStyle.Bold),
-            BackColor = outlined ? Color.White : (filled ? accent : rest),
+            BackColor = outlined ? Color.White : (filled ? tint : rest),
             ForeColor = outlined ? Ink : (filled ? Color.White : fore),
             Cursor = Cursors.Hand,
             Margin = new Padding(4),

@@ -12,7 +12,7 @@ namespace TalneTec.App;
 public static class AppUpdater
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
-    const string ManifestUrl = "https://updates.example/download/update-stable.json";
+    static string ManifestUrl => Environment.GetEnvironmentVariable("TALNETEC_UPDATE_URL") is { Length: > 0 } url ? url : "https://updates.example/download/update-stable.json";
     static bool _busy;
 
     /// <summary>This build's semver core, e.g. "1.1.4" (from the assembly version).</summary>
@@ -43,7 +43,7 @@ public static class AppUpdater
         {
             // Log the rejection reason only — no device identity.
             Diag.Log("UPDATE_MANIFEST_REJECTED", e.Error.ToString());
-            throw new InvalidOperationException(e.Error == TalneTec.Core.UpdateError.OsTooOld
+            throw new InvalidOperationException(e.Error == TalneTec.Core.UpdateError.NotSupportedOs
                 ? TalneTec.Core.DesktopText.T("update.os_too_old")
                 : TalneTec.Core.DesktopText.T("update.invalid"));
         }
@@ -108,8 +108,8 @@ public static class AppUpdater
         using (var res = await Http.GetAsync(offer.Url, HttpCompletionOption.ResponseHeadersRead))
         {
             if (!res.IsSuccessStatusCode) throw new InvalidOperationException(TalneTec.Core.DesktopText.T("update.download_failed"));
-            await using var src = await res.Content.ReadAsStreamAsync();
-            await using var dst = File.Create(file);
+            using var src = await res.Content.ReadAsStreamAsync();
+            using var dst = File.Create(file);
             await src.CopyToAsync(dst);
         }
         if (new FileInfo(file).Length != offer.Size) throw new InvalidOperationException(TalneTec.Core.DesktopText.T("update.size_mismatch"));

@@ -21,7 +21,7 @@ public static class Diag
                 Directory.CreateDirectory(Store.Dir);
                 var fi = new FileInfo(PathName);
                 if (fi.Exists && fi.Length > 500 * 1024)
-                    File.WriteAllBytes(PathName, File.ReadAllBytes(PathName)[^(500 * 1024 / 2)..]);
+                    File.WriteAllBytes(PathName, File.ReadAllBytes(PathName).AsSpan()[^(500 * 1024 / 2)..].ToArray());
                 File.AppendAllText(PathName,
                     $"{DateTimeOffset.Now:yyyy-MM-ddTHH:mm:ss.fffzzz} {evt} {detail}{Environment.NewLine}");
             }

@@ -500,7 +500,7 @@ public static class DesktopText
 
     public static IEnumerable<string> Placeholders(string text) =>
         System.Text.RegularExpressions.Regex.Matches(text, @"\{([a-z_]+)\}")
-            .Select(m => m.Groups[1].Value)
+            .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value)
             .OrderBy(x => x);
 
     public static string[] Row(string key) => S[key];

@@ -127,16 +127,16 @@ public sealed class TrayContext : ApplicationContext
                 _child = NewChild();
                 _child.Start();
             }
-            else if (Kind == Core.ScreenRouter.Kind.Managed)
+            else if (Kind == Core.ScreenRouter.Kind.Lending)
             {
                 _child = NewChild();
                 _child.RemovedFromFamily += OnRemovedFromFamily;
                 _child.RemoteRestrictiveWhilePaused += () =>
                 {
-                    if (Kind == Core.ScreenRouter.Kind.Managed && !_cfg.LendingActive)
+                    if (Kind == Core.ScreenRouter.Kind.Lending && !_cfg.LendingActive)
                         ResumeBorrowing("remote");
                 };
-                _child.StartLending(startEnforcementPaused: !_cfg.LendingActive);
+                _child.StartLending(paused: !_cfg.LendingActive);
             }
         }
         // Child, lending or managed this device: run with Windows. A parent
@@ -363,7 +363,7 @@ public sealed class TrayContext : ApplicationContext
     {
         var valid = _parent != null && await _parent.ValidateSession();
         var outcome = Core.GoHomeRules.Decide(valid);
-        if (outcome == Core.GoHomeRules.Outcome.Family)
+        if (outcome == Core.GoHomeRules.Outcome.ParentHome)
         {
             WantsParent = true;
             ShowingWelcome = false;
@@ -405,7 +405,7 @@ public sealed class TrayContext : ApplicationContext
     }
 
     public bool ChildLocked => Kind == Core.ScreenRouter.Kind.Child ? (_child?.Active ?? false)
-        : Kind == Core.ScreenRouter.Kind.Managed && _cfg.LendingActive;
+        : Kind == Core.ScreenRouter.Kind.Lending && _cfg.LendingActive;
 
     public void ShowWindow()
     {
@@ -413,7 +413,7 @@ public sealed class TrayContext : ApplicationContext
         if (_form.WindowState == FormWindowState.Minimized) _form.WindowState = FormWindowState.Normal;
         _form.Activate();
         _parent?.SetUIVisible(true);
-        _child?.RefreshExtraTimeInfo(deviceVisible: false);
+        _child?.RefreshExtraTimeInfo(force: false);
         _ui.Start();
     }
 
@@ -456,7 +456,7 @@ public sealed class TrayContext : ApplicationContext
                 Info(_child.Connected ? DesktopText.T("child.connected") : DesktopText.T("child.offline"));
                 switch (_child.AskShow)
                 {
-                    case ExtraAskRule.Show.Action:
+                    case ExtraAskRule.Show.Button:
                         m.Items.Add(new ToolStripMenuItem(DesktopText.T("tray.ask_extra", ("n", _child.ExtraRequestMinutes)), null, async (_, _) => { await _child.AskExtraTime(_child.ExtraRequestMinutes); ShowNotice("TalneTec", _child.Note ?? ""); }));
                         break;
                     case ExtraAskRule.Show.Pending:
@@ -465,7 +465,7 @@ public sealed class TrayContext : ApplicationContext
                 }
             }
         }
-        else if (Route() == Core.ScreenRouter.Screen.Family && _parent != null)
+        else if (Route() == Core.ScreenRouter.Screen.ParentHome && _parent != null)
         {
             if (_parent.Requests.Count > 0) Info(DesktopText.T("tray.requests", ("n", _parent.Requests.Count)));
             foreach (var d in _parent.Devices.Take(8)) Info(d.Name + ": " + d.StateText);

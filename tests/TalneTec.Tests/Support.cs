@@ -1,0 +1,110 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A data folder of the test's own (Store.Dir follows XDG_DATA_HOME under Mono).</summary>
+public static class TestData
+{
+    public static string Fresh()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "talnetec-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        return dir;
+    }
+}
+
+/// <summary>Runs test code on a thread with a WinForms message loop, as the app's UI thread.</summary>
+public static class Ui
+{
+    public static void Run(Func<Task> body, int timeoutSeconds = 90)
+    {
+        Exception? error = null;
+        var thread = new Thread(() =>
+        {
+            var sync = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(sync);
+            var loop = new ApplicationContext();
+            async void Go()
+            {
+                try { await body(); }
+                catch (Exception e) { error = e; }
+                finally { loop.ExitThread(); }
+            }
+            sync.Post(_ => Go(), null);
+            Application.Run(loop);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("UI test did not finish");
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>Lets the message loop run until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, int timeoutSeconds = 20, string what = "condition")
+    {
+        var end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("timed out waiting for " + what);
+            await Task.Delay(50);
+        }
+    }
+}
+
+/// <summary>Runs the built stand-in server on a free loopback port and points the app at it.</summary>
+public sealed class ServerFixture : IDisposable
+{
+    private readonly Process _server;
+    public string Url { get; }
+    public string ManifestPath { get; } = Path.Combine(Path.GetTempPath(), "talnetec-manifest-" + Guid.NewGuid().ToString("N") + ".json");
+
+    public ServerFixture()
+    {
+        var dll = FindServer();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        var start = new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.EnvironmentVariables["TALNETEC_STUB_MANIFEST"] = ManifestPath;
+        _server = Process.Start(start)!;
+        _server.OutputDataReceived += (_, _) => { };
+        _server.ErrorDataReceived += (_, _) => { };
+        _server.BeginOutputReadLine();
+        _server.BeginErrorReadLine();
+        Environment.SetEnvironmentVariable("TALNETEC_API_URL", Url);
+        Environment.SetEnvironmentVariable("TALNETEC_UPDATE_URL", Url + "/download/update-stable.json");
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try { http.GetAsync(Url + "/download/update-stable.json").Result.Dispose(); break; }
+            catch when (i < 100) { Thread.Sleep(200); }
+        }
+    }
+
+    private static string FindServer()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            var bin = Path.Combine(dir.FullName, "stubs", "TalneTec.Server", "bin");
+            if (Directory.Exists(bin))
+                return Directory.GetFiles(bin, "TalneTec.Server.dll", SearchOption.AllDirectories)
+                    .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        }
+        throw new FileNotFoundException("build stubs/TalneTec.Server first");
+    }
+
+    public void Dispose()
+    {
+        try { _server.Kill(); _server.WaitForExit(5000); } catch { }
+        try { File.Delete(ManifestPath); } catch { }
+    }
+}
+
+[CollectionDefinition("server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
