@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.ExceptionServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,30 +16,35 @@ public static class TestData
     }
 }
 
-/// <summary>Runs test code on a thread with a WinForms message loop, as the app's UI thread.</summary>
+/// <summary>Runs test code on one WinForms message-loop thread shared by all tests, as the app's UI thread.</summary>
 public static class Ui
 {
-    public static void Run(Func<Task> body, int timeoutSeconds = 90)
+    private static readonly Lazy<SynchronizationContext> Loop = new(() =>
     {
-        Exception? error = null;
+        SynchronizationContext? sync = null;
+        using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            var sync = new WindowsFormsSynchronizationContext();
+            sync = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(sync);
-            var loop = new ApplicationContext();
-            async void Go()
-            {
-                try { await body(); }
-                catch (Exception e) { error = e; }
-                finally { loop.ExitThread(); }
-            }
-            sync.Post(_ => Go(), null);
-            Application.Run(loop);
-        });
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds))) throw new TimeoutException("UI test did not finish");
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        ready.Wait();
+        return sync!;
+    });
+
+    public static void Run(Func<Task> body, int timeoutSeconds = 90)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Loop.Value.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
+        if (!done.Task.Wait(TimeSpan.FromSeconds(timeoutSeconds)) ) throw new TimeoutException("UI test did not finish");
     }
 
     /// <summary>Lets the message loop run until the condition holds.</summary>
