@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
 using TalneTec.Core;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("TalneTec.Tests")]
-
 namespace TalneTec.App;
 
 public sealed partial class MainForm
