@@ -1,0 +1,179 @@
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using TalneTec.App;
+using TalneTec.Core;
+
+/// <summary>A family on the stand-in and a child's PC paired to it by its code.</summary>
+internal static class Family
+{
+    public const string Pin = "2468", Password = "password123";
+
+    public static string NewEmail() => "p" + Guid.NewGuid().ToString("N")[..10] + "@example.com";
+
+    /// <summary>A signed-in parent of a new family with the trial started and, unless asked not to, the family PIN.</summary>
+    public static async Task<ParentService> NewParent(string email, bool withPin = true, ParentService? parent = null)
+    {
+        parent ??= new ParentService(new Settings { DeviceId = "dev_parent_" + Guid.NewGuid().ToString("N") });
+        var (ok, _, error) = await parent.RegisterWithEmail("Nguyen", "Me", email, Password);
+        Assert.True(ok, error);
+        await parent.StartTrial();
+        if (withPin) await parent.SaveUserPinAsync("", Pin);
+        return parent;
+    }
+
+    /// <summary>The parent types the code the child's PC shows; the PC's status poll takes it from there.</summary>
+    public static async Task Pair(ParentService parent, ChildService child)
+    {
+        await Ui.Until(() => child.PairingCode.StartsWith("ST-"), what: "pairing code");
+        Assert.True(await parent.PairDevice(child.PairingCode, "Minh"), parent.Banner);
+        await Ui.Until(() => child.Active, what: "paired");
+    }
+
+    public static async Task<(ParentService parent, ChildService child, Settings cfg)> Paired(string? email = null, bool withPin = true)
+    {
+        var parent = await NewParent(email ?? NewEmail(), withPin);
+        var cfg = new Settings { Mode = "child" };
+        var child = new ChildService(cfg);
+        child.Start();
+        await Pair(parent, child);
+        return (parent, child, cfg);
+    }
+}
+
+[Collection("server")]
+public class ChildTests
+{
+    // Job 11: Welcome → "Child's own device" shows a code; the parent adds the PC by it; the PC turns to the child card.
+    // Removed by the parent, the PC gets 410 DEVICE_REMOVED on its next call, drops its pairing and shows a new code.
+    [Fact]
+    public void PairingByCodeLeadsToTheChildCardUntilRemoved()
+    {
+        TestData.Fresh();
+        Ui.Run(async () =>
+        {
+            using var show = new EventWaitHandle(false, EventResetMode.AutoReset);
+            var tray = new TrayContext(false, show);
+            tray.WelcomeChildCard();
+            Assert.Equal(ScreenRouter.Screen.Pairing, tray.Route());
+            var parent = await Family.NewParent(Family.NewEmail());
+            var child = tray.Child!;
+            await Family.Pair(parent, child);
+            Assert.Equal(ScreenRouter.Screen.Child, tray.Route());
+            Assert.True(tray.ThisDeviceManaged);
+            Assert.Equal("Minh", child.ChildName);
+            Assert.Equal(child.DeviceId, parent.Devices.Single().Id);
+            Assert.NotEmpty(Store.LoadSettings().FamilyId);
+
+            var code = child.PairingCode;
+            await parent.DeleteDevice(child.DeviceId);
+            await child.SendHeartbeat();
+            await Ui.Until(() => !child.Active && child.PairingCode.StartsWith("ST-") && child.PairingCode != code, what: "new code");
+            Assert.False(tray.ThisDeviceManaged);
+            Assert.Equal(ScreenRouter.Screen.Pairing, tray.Route());
+            tray.RequestExit();
+            parent.Dispose();
+        });
+    }
+
+    // Job 19: a lock from the parent closes a process named like a listed app and is reported; a repeated id counts once; unlock lifts it.
+    [Fact]
+    public void LockClosesListedAppsUntilUnlocked()
+    {
+        TestData.Fresh();
+        Ui.Run(async () =>
+        {
+            var (parent, child, _) = await Family.Paired();
+            await Ui.Until(() => child.Connected, what: "live channel");
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talnetec-apps-" + Guid.NewGuid().ToString("N"))).FullName;
+            File.Copy("/bin/sleep", Path.Combine(dir, "vlc"));
+            Process.Start("chmod", $"+x {dir}/vlc")!.WaitForExit();
+            using var app = Process.Start(new ProcessStartInfo(Path.Combine(dir, "vlc"), "120") { UseShellExecute = false })!;
+
+            await parent.Send(CommandTypes.LockApp, child.DeviceId);
+            await Ui.Until(() => child.State.IsLocked(DateTime.Now), what: "lock");
+            Assert.True(AppRestrictionPolicy.ShouldClose("vlc", false, child.State, true));
+            Assert.Equal(DesktopText.T("notice.limit_on"), child.LastParentAction);
+            await Ui.Until(() => app.HasExited, 30, "vlc ended");
+            Assert.Equal("vlc", child.LastClosedApp);
+            await child.SendHeartbeat();
+            await parent.ReloadAll();
+            Assert.Equal("LOCKED", parent.Devices.Single().LockState);
+
+            var grant = new IncomingCommand { CommandId = "cmd_twice", Type = CommandTypes.GrantExtraTime, Payload = new JsonObject { ["grantedMinutes"] = 15 } };
+            await child.Process(grant, "queue");
+            var until = child.State.TempAllowedUntil;
+            await child.Process(grant, "queue");
+            Assert.Equal(until, child.State.TempAllowedUntil);
+
+            await parent.Send(CommandTypes.UnlockAll, child.DeviceId);
+            await Ui.Until(() => child.State.Paused, what: "unlock");
+            Assert.False(child.State.IsLocked(DateTime.Now));
+            Assert.Equal(DesktopText.T("child.head_paused"), child.Headline);
+            child.Dispose();
+            parent.Dispose();
+        });
+    }
+
+    // Job 8: the child asks, the parent approves (the grant arrives) or declines (the child is told).
+    [Fact]
+    public void AskingForTimeGetsTheParentsAnswer()
+    {
+        TestData.Fresh();
+        Ui.Run(async () =>
+        {
+            var (parent, child, _) = await Family.Paired();
+            await Ui.Until(() => child.Connected, what: "live channel");
+            await parent.Send(CommandTypes.RestoreRestrictions, child.DeviceId);
+            await Ui.Until(() => child.AskShow == ExtraAskRule.Show.Button, what: "ask button");
+
+            await child.AskExtraTime(child.ExtraRequestMinutes);
+            Assert.Equal(ExtraAskRule.Show.Pending, child.AskShow);
+            await parent.ReloadAll();
+            await parent.Respond(parent.Requests.Single(), approve: true);
+            await Ui.Until(() => child.State.TempAllowedUntil > DateTime.Now.AddMinutes(14) && !child.ExtraPending, what: "grant");
+            Assert.Equal(DesktopText.T("notice.added", ("n", 15)), child.LastParentAction);
+
+            await parent.Send(CommandTypes.ReduceExtraTime, child.DeviceId, new JsonObject { ["minutes"] = 15 });
+            await Ui.Until(() => child.State.TempAllowedUntil is null, what: "time taken back");
+            await child.RefreshExtraTimeInfo(force: true);
+            await child.AskExtraTime(child.ExtraRequestMinutes);
+            await parent.ReloadAll();
+            await parent.Respond(parent.Requests.Single(), approve: false);
+            await Ui.Until(() => child.Note == DesktopText.T("child.extra_denied"), what: "denial");
+            Assert.Null(child.State.TempAllowedUntil);
+            child.Dispose();
+            parent.Dispose();
+        });
+    }
+
+    // Job 13, this PC's half: with the parent signed in here, the right PIN takes the PC out of the family; a wrong one keeps it paired.
+    [Fact]
+    public void LeavingTheFamilyNeedsTheRightPin()
+    {
+        TestData.Fresh();
+        Ui.Run(async () =>
+        {
+            using var show = new EventWaitHandle(false, EventResetMode.AutoReset);
+            var tray = new TrayContext(false, show);
+            tray.ChooseMode("child");
+            await Family.NewParent(Family.NewEmail(), parent: tray.Parent);
+            await Family.Pair(tray.Parent!, tray.Child!);
+            Assert.NotNull(tray.Parent!.AccessTokenForDeviceAction);
+
+            using (DismissMessages()) Assert.False(await tray.LeaveFamily("1357"));
+            Assert.True(tray.ThisDeviceManaged);
+            Assert.True(await tray.LeaveFamily(Family.Pin));
+            Assert.False(tray.ThisDeviceManaged);
+            tray.RequestExit();
+        });
+    }
+
+    /// <summary>Presses OK on the message boxes the program shows meanwhile.</summary>
+    private static System.Windows.Forms.Timer DismissMessages()
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.Close(); };
+        timer.Start();
+        return timer;
+    }
+}
