@@ -1,9 +1,6 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using TalneTec.Core;
 using static TalneTec.Core.DesktopText;
-
-[assembly: InternalsVisibleTo("TalneTec.Tests")]
 
 namespace TalneTec.App;
 
