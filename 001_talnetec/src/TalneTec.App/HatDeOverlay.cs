@@ -103,7 +103,7 @@ public static class HatDeOverlay
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
                 g.Clear(BackColor);
                 using (var edge = new Pen(Brand.Line)) g.DrawRectangle(edge, 0, 0, Width - 1, Height - 1);
-                DrawBubble(g);
+                if (_watch.ElapsedMilliseconds < _timeline.StartOf("goodbye", _timeline.TotalMs)) DrawBubble(g); // the bubble leaves as the mascot waves goodbye
                 g.DrawImage(_layer, 0, 0);
             }
             e.Graphics.DrawImage(_frame, 0, 0);

@@ -18,7 +18,6 @@ public sealed partial class MainForm
         var renew = Brand.Button(T("pair.renew"), filled: false);
         renew.Click += async (_, _) => { if (_ctx.Child is { } c) await c.RenewPairingByUser(); };
         body.Controls.AddRange(new Control[] { code, ttl, note, renew, Link(T("pair.not_child"), () => _ctx.ChooseMode("")) });
-        ShrinkToFit(card, body);
         void Tick() => ttl.Text = T("pair.ttl", ("time", Viet.Duration(_ctx.Child?.PairingSecondsLeft ?? 0)));
         void Update()
         {
@@ -57,7 +56,6 @@ public sealed partial class MainForm
         askButton.Click += async (_, _) => { if (_ctx.Child is { } c) await c.AskExtraTime(c.ExtraRequestMinutes); };
         var askState = Brand.Label("", color: Brand.Muted);
         ask.Controls.AddRange(new Control[] { askTitle, askButton, askState });
-        ShrinkToFit(card, body, askCard, ask);
 
         var parents = Brand.Button(T("child.for_parents"), outlined: true);
         parents.Click += (_, _) => OpenParentMenu();
@@ -94,12 +92,6 @@ public sealed partial class MainForm
             askState.Visible = askState.Text.Length > 0;
         }
         return new Card(Stack(card, askCard, parents), Update, Tick);
-    }
-
-    /// <summary>Lines come and go on these cards, so they shrink back too.</summary>
-    private static void ShrinkToFit(params Panel[] panels)
-    {
-        foreach (var p in panels) p.AutoSizeMode = AutoSizeMode.GrowAndShrink;
     }
 
     /// <summary>"For parents": the PIN first, then the parents' menu for this PC.</summary>

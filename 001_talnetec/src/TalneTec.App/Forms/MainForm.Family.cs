@@ -14,7 +14,7 @@ public sealed partial class MainForm
     private Card FamilyCard()
     {
         var p = _ctx.Parent!;
-        var (head, hb) = FamilyPanel();
+        var (head, hb) = NewCard();
         var name = Brand.Label("", Brand.Title);
         var live = Brand.Label("");
         live.Margin = new Padding(4, 14, 12, 4);
@@ -39,7 +39,7 @@ public sealed partial class MainForm
             {
                 ticks.Clear();
                 if (p.Devices.Count > 0) return p.Devices.Select(d => DeviceCard(p, d, locked, ticks));
-                var (none, body) = FamilyPanel();
+                var (none, body) = NewCard();
                 body.Controls.Add(Brand.Label(T("home.no_devices"), color: Brand.Muted));
                 return [none];
             });
@@ -59,14 +59,6 @@ public sealed partial class MainForm
         holder.ResumeLayout();
     }
 
-    /// <summary>A card of this screen; it shrinks back when its rows get fewer.</summary>
-    private static (CardPanel Card, FlowLayoutPanel Body) FamilyPanel()
-    {
-        var (card, body) = NewCard();
-        card.AutoSizeMode = body.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-        return (card, body);
-    }
-
     /// <summary>A compact brand button that runs <paramref name="click"/>.</summary>
     private static Button FamilyButton(string text, Func<Task> click, bool filled = false, string? icon = null)
     {
@@ -83,7 +75,7 @@ public sealed partial class MainForm
     /// <summary>The plan from the entitlement; with no usable plan, the upgrade texts and the locked-controls note.</summary>
     private Control PlanCard(ParentService p, bool locked)
     {
-        var (card, body) = FamilyPanel();
+        var (card, body) = NewCard();
         if (p.Entitlement is { } e)
         {
             body.Controls.Add(Brand.Label(e.HeadlineText, Brand.Heading));
@@ -111,7 +103,7 @@ public sealed partial class MainForm
 
     private Control RequestsCard(ParentService p)
     {
-        var (card, body) = FamilyPanel();
+        var (card, body) = NewCard();
         body.Controls.Add(Brand.Label(T("request.title"), Brand.Heading));
         foreach (var r in p.Requests)
         {
@@ -125,7 +117,7 @@ public sealed partial class MainForm
     /// <summary>One device: its state, usage and time left, the hints that apply, and its controls.</summary>
     private Control DeviceCard(ParentService p, FamilyDevice d, bool locked, List<Action> ticks)
     {
-        var (card, body) = FamilyPanel();
+        var (card, body) = NewCard();
         body.Controls.Add(Brand.Label(d.LiveOnline ? d.DisplayName : T("home.tab_offline", ("name", d.DisplayName)), Brand.Heading));
         body.Controls.Add(Brand.Label($"{Viet.Platform(d.Platform)} · {d.StateText}", color: Brand.Muted));
         body.Controls.Add(Brand.Label(d.UsageReported ? T("card.used_today", ("time", Viet.Duration(d.UsageSecondsToday))) : T("card.no_usage")));
@@ -164,7 +156,7 @@ public sealed partial class MainForm
 
     private Control HistoryCard(ParentService p)
     {
-        var (card, body) = FamilyPanel();
+        var (card, body) = NewCard();
         body.Controls.Add(Brand.Label(T("home.history"), Brand.Heading));
         if (p.History.Count == 0) body.Controls.Add(Brand.Label(T("home.no_history"), color: Brand.Muted));
         foreach (var h in p.History)

@@ -100,6 +100,7 @@ public sealed partial class MainForm : Form
             FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, BackColor = Color.White,
             Location = new Point(card.Padding.Left, card.Padding.Top), MinimumSize = new Size(width, 0), MaximumSize = new Size(width, 0),
         };
+        card.AutoSizeMode = body.AutoSizeMode = AutoSizeMode.GrowAndShrink; // rows come and go: shrink back too
         card.Controls.Add(body);
         return (card, body);
     }
