@@ -4,7 +4,6 @@
 //   TALNETEC_STUB_MANIFEST               file served at /download/update-stable.json (read on each request; 404 while missing)
 //   TALNETEC_STUB_REQUIRE_VERIFICATION=1 every registration needs e-mail verification; without it only an e-mail
 //                                        containing "+verify" does. Unverified accounts can't sign in (403 EMAIL_NOT_VERIFIED).
-//   TALNETEC_STUB_ACCESS_TTL, TALNETEC_STUB_PAIR_TTL  access-token and pairing-code lifetimes in seconds
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -88,12 +87,7 @@ Post("auth/refresh", (c, b) =>
     return new JsonObject { ["tokens"] = Tokens(s) };
 });
 Post("auth/logout", (c, b) => { Revoke(Parent(c).s); return Ok(); });
-Post("auth/password/forgot", (c, b) => new JsonObject
-{
-    ["message"] = c.Request.Headers.AcceptLanguage.ToString().StartsWith("vi")
-        ? "Nếu email này có tài khoản, chúng tôi đã gửi hướng dẫn đặt lại mật khẩu."
-        : "If an account uses this e-mail, we have sent password reset instructions.",
-});
+Post("auth/password/forgot", (c, b) => Ok());   // no message: the app shows its own confirmation
 Post("auth/reauth", (c, b) =>
 {
     var (s, u, _) = Parent(c);

@@ -21,8 +21,7 @@ sealed class Family
 {
     public string Id = S.NewId("fam"), Name = "";
     public List<string> Pins = [];               // ParentPin verifiers "salt:hex"
-    public DateTime? TrialUntil, PlanUntil;      // a trial starts once; no paid plan is ever granted here
-    public string? Plan;
+    public DateTime? TrialUntil;                 // a trial starts once; no paid plan is ever granted here
 }
 
 sealed class Session
@@ -98,9 +97,8 @@ static class S
     public static readonly List<ExtraRequest> Requests = [];
     public static readonly List<Conn> Conns = [];
 
-    static int EnvInt(string name, int def) => int.TryParse(Environment.GetEnvironmentVariable(name), out var v) && v > 0 ? v : def;
     /// Lifetimes, shortened by tests through these variables: access token 1 hour, pairing code 600 s.
-    public static readonly int AccessTtl = EnvInt("TALNETEC_STUB_ACCESS_TTL", 3600), PairTtl = EnvInt("TALNETEC_STUB_PAIR_TTL", 600);
+    public const int AccessTtl = 3600, PairTtl = 600;
     public const int TrialDays = 14;
 
     public static string NewId(string prefix) => prefix + "_" + Guid.NewGuid().ToString("N")[..16];
@@ -207,24 +205,22 @@ static class S
     };
 
     // ---- billing ----
-    public static bool Paused(Family f) => !(f.TrialUntil > DateTime.UtcNow || (f.Plan is not null && f.PlanUntil > DateTime.UtcNow));
+    public static bool Paused(Family f) => !(f.TrialUntil > DateTime.UtcNow);
 
+    /// <summary>The family's plan: the trial while it runs, otherwise none (nothing here grants a paid plan).</summary>
     public static JsonObject Entitlement(Family f)
     {
         var now = DateTime.UtcNow;
-        bool paid = f.Plan is not null && f.PlanUntil > now, trial = !paid && f.TrialUntil > now;
-        string plan = paid ? f.Plan! : trial ? "TRIAL" : "NONE";
-        string status = paid ? plan + "_ACTIVE" : trial ? "TRIAL_ACTIVE" : f.TrialUntil is null && f.Plan is null ? "NONE" : "EXPIRED";
-        int limit = paid ? (plan == "PROMAX" ? 10 : 5) : trial ? 5 : 0;
-        int used = FamilyDevices(f.Id).Count();
-        DateTime? until = paid ? f.PlanUntil : trial ? f.TrialUntil : null;
+        bool trial = f.TrialUntil > now;
+        int limit = trial ? 5 : 0, used = FamilyDevices(f.Id).Count();
         return new JsonObject
         {
-            ["plan"] = plan,
-            ["planLabel"] = plan switch { "PRO" => "TalneTec Pro", "PROMAX" => "TalneTec ProMax", "TRIAL" => "Trial", _ => "None" },
-            ["status"] = status, ["limit"] = limit, ["used"] = used,
-            ["paused"] = !paid && !trial, ["overLimit"] = limit > 0 && used > limit, ["enforced"] = paid || trial,
-            ["expiresAt"] = until?.ToString("o"),
+            ["plan"] = trial ? "TRIAL" : "NONE",
+            ["planLabel"] = trial ? "Trial" : "None",
+            ["status"] = trial ? "TRIAL_ACTIVE" : f.TrialUntil is null ? "NONE" : "EXPIRED",
+            ["limit"] = limit, ["used"] = used,
+            ["paused"] = !trial, ["overLimit"] = limit > 0 && used > limit, ["enforced"] = trial,
+            ["expiresAt"] = trial ? f.TrialUntil!.Value.ToString("o") : null,
             ["internalTrial"] = new JsonObject
             {
                 ["eligible"] = f.TrialUntil is null, ["active"] = trial,

@@ -3,43 +3,6 @@ using System.Text.Json.Nodes;
 using TalneTec.App;
 using TalneTec.Core;
 
-/// <summary>A family on the stand-in and a child's PC paired to it by its code.</summary>
-internal static class Family
-{
-    public const string Pin = "2468", Password = "password123";
-
-    public static string NewEmail() => "p" + Guid.NewGuid().ToString("N")[..10] + "@example.com";
-
-    /// <summary>A signed-in parent of a new family with the trial started and, unless asked not to, the family PIN.</summary>
-    public static async Task<ParentService> NewParent(string email, bool withPin = true, ParentService? parent = null)
-    {
-        parent ??= new ParentService(new Settings { DeviceId = "dev_parent_" + Guid.NewGuid().ToString("N") });
-        var (ok, _, error) = await parent.RegisterWithEmail("Nguyen", "Me", email, Password);
-        Assert.True(ok, error);
-        await parent.StartTrial();
-        if (withPin) await parent.SaveUserPinAsync("", Pin);
-        return parent;
-    }
-
-    /// <summary>The parent types the code the child's PC shows; the PC's status poll takes it from there.</summary>
-    public static async Task Pair(ParentService parent, ChildService child)
-    {
-        await Ui.Until(() => child.PairingCode.StartsWith("ST-"), what: "pairing code");
-        Assert.True(await parent.PairDevice(child.PairingCode, "Minh"), parent.Banner);
-        await Ui.Until(() => child.Active, what: "paired");
-    }
-
-    public static async Task<(ParentService parent, ChildService child, Settings cfg)> Paired(string? email = null, bool withPin = true)
-    {
-        var parent = await NewParent(email ?? NewEmail(), withPin);
-        var cfg = new Settings { Mode = "child" };
-        var child = new ChildService(cfg);
-        child.Start();
-        await Pair(parent, child);
-        return (parent, child, cfg);
-    }
-}
-
 [Collection("server")]
 public class ChildTests
 {
@@ -83,7 +46,6 @@ public class ChildTests
         Ui.Run(async () =>
         {
             var (parent, child, _) = await Family.Paired();
-            await Ui.Until(() => child.Connected, what: "live channel");
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "talnetec-apps-" + Guid.NewGuid().ToString("N"))).FullName;
             File.Copy("/bin/sleep", Path.Combine(dir, "vlc"));
             Process.Start("chmod", $"+x {dir}/vlc")!.WaitForExit();
@@ -122,7 +84,6 @@ public class ChildTests
         Ui.Run(async () =>
         {
             var (parent, child, _) = await Family.Paired();
-            await Ui.Until(() => child.Connected, what: "live channel");
             await parent.Send(CommandTypes.RestoreRestrictions, child.DeviceId);
             await Ui.Until(() => child.AskShow == ExtraAskRule.Show.Button, what: "ask button");
 

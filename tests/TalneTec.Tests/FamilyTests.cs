@@ -8,17 +8,11 @@ using TalneTec.Core;
 public class FamilyTests(ServerFixture server)
 {
     private static readonly HttpClient Http = new();
-    private const string Password = "password1";
-
-    /// <summary>A parent signed in to a new family, with the trial started unless told otherwise.</summary>
-    private static async Task<ParentService> Parent(bool trial = true, string? email = null)
+    /// <summary>A parent signed in to a new family (no PIN), with the trial started unless told otherwise.</summary>
+    private static Task<ParentService> Parent(bool trial = true, string? email = null)
     {
         TestData.Fresh();
-        var p = new ParentService(Store.LoadSettings());
-        var (ok, _, error) = await p.RegisterWithEmail("Nguyen", "Mom", email ?? $"mom{Guid.NewGuid():N}@x.test", Password);
-        Assert.True(ok, error);
-        if (trial) await p.StartTrial();
-        return p;
+        return Family.NewParent(email ?? Family.NewEmail(), withPin: false, trial: trial);
     }
 
     /// <summary>A child's PC that asked for a code over HTTP and that the parent added by the code's digits.</summary>
@@ -188,7 +182,7 @@ public class FamilyTests(ServerFixture server)
         await p.SaveUserPinAsync("1234", "5678");
         await p.VerifyUserPinAsync("5678");
         await Assert.ThrowsAsync<ApiException>(() => p.ResetUserPinAsync("wrong-password", "2468"));
-        await p.ResetUserPinAsync(Password, "2468");
+        await p.ResetUserPinAsync(Family.Password, "2468");
         await p.VerifyUserPinAsync("2468");
     });
 
@@ -196,10 +190,10 @@ public class FamilyTests(ServerFixture server)
     [Fact]
     public void SessionsSignOutOthersWithThePassword() => Ui.Run(async () =>
     {
-        var email = $"mom{Guid.NewGuid():N}@x.test";
+        var email = Family.NewEmail();
         using var p = await Parent(email: email);
         await Child(p);
-        await Call("POST", "auth/login", null, new JsonObject { ["email"] = email, ["password"] = Password, ["deviceId"] = "dev_phone" });
+        await Call("POST", "auth/login", null, new JsonObject { ["email"] = email, ["password"] = Family.Password, ["deviceId"] = "dev_phone" });
         var listed = (await p.LoadSessions())!.Value;
         Assert.Equal(1, listed.pairedDevices);
         Assert.Equal(2, listed.sessions.Count);
@@ -209,7 +203,7 @@ public class FamilyTests(ServerFixture server)
         p.PasswordPrompt = () => { asked++; return Task.FromResult<string?>(null); };
         Assert.False(await p.Revoke(null));
         Assert.Equal(DesktopText.T("reauth.cancelled"), p.Banner);
-        p.PasswordPrompt = () => { asked++; return Task.FromResult<string?>(Password); };
+        p.PasswordPrompt = () => { asked++; return Task.FromResult<string?>(Family.Password); };
         Assert.True(await p.Revoke(null));
         Assert.Equal(2, asked);
         Assert.Single((await p.LoadSessions())!.Value.sessions);
@@ -231,7 +225,7 @@ public class FamilyTests(ServerFixture server)
     public void DeleteTheAccountWithThePassword() => Ui.Run(async () =>
     {
         using var p = await Parent();
-        p.PasswordPrompt = () => Task.FromResult<string?>(Password);
+        p.PasswordPrompt = () => Task.FromResult<string?>(Family.Password);
         Assert.True(await p.DeleteAccount("XOA TAI KHOAN"));
         Assert.False(p.SignedIn);
         Assert.Equal(DesktopText.T("account.deleted"), p.Banner);
@@ -267,7 +261,7 @@ public class FamilyTests(ServerFixture server)
             var others = Application.OpenForms.OfType<MainForm>().ToList();
             var tray = new TrayContext(true, show);
             var p = tray.Parent!;
-            Assert.True((await p.RegisterWithEmail("Nguyen", "Mom", $"mom{Guid.NewGuid():N}@x.test", Password)).ok);
+            Assert.True((await p.RegisterWithEmail("Nguyen", "Mom", Family.NewEmail(), Family.Password)).ok);
             await p.StartTrial();
             Assert.Null(await p.SelfEnroll());
             Assert.True(tray.ThisDeviceManaged);

@@ -5,8 +5,6 @@ using TalneTec.Core;
 [Collection("server")]
 public class LoginTests(ServerFixture server)
 {
-    private static string NewEmail(string tag = "") => $"parent{tag}.{Guid.NewGuid():N}@mail.example";
-
     // Job 3: a family registers as the registration card calls it and is signed in; an address that
     // needs confirmation gets the "check your email" answer and can ask for the email again.
     [Fact]
@@ -16,13 +14,13 @@ public class LoginTests(ServerFixture server)
         Ui.Run(async () =>
         {
             using var parent = new ParentService(Store.LoadSettings());
-            var (ok, verify, error) = await parent.RegisterWithEmail(" The Tran Family ", "Dad Minh", NewEmail(), "secret12");
+            var (ok, verify, error) = await parent.RegisterWithEmail(" The Tran Family ", "Dad Minh", Family.NewEmail(), "secret12");
             Assert.True(ok, error);
             Assert.False(verify);
             Assert.True(parent.SignedIn);
             Assert.Equal("The Tran Family", parent.FamilyName);
 
-            var pending = NewEmail("+verify");
+            var pending = Family.NewEmail("+verify");
             Assert.Equal((false, true, (string?)null), await parent.RegisterWithEmail("The Le Family", "Mom Hoa", pending, "secret12"));
             Assert.Equal(DesktopText.T("auth.verify_resent"), await parent.ResendVerificationEmail(pending));
         });
@@ -36,7 +34,7 @@ public class LoginTests(ServerFixture server)
         Ui.Run(async () =>
         {
             var cfg = Store.LoadSettings();
-            var email = NewEmail();
+            var email = Family.NewEmail();
             using (var first = new ParentService(cfg))
             {
                 await first.RegisterWithEmail("The Pham Family", "Mom Thu", email, "secret12");
@@ -78,10 +76,10 @@ public class LoginTests(ServerFixture server)
         {
             var api = new ApiClient();
             var wrong = await Assert.ThrowsAsync<ApiException>(() => api.Request("POST", "api/v1/auth/login",
-                new JsonObject { ["email"] = NewEmail(), ["password"] = "secret12" }));
+                new JsonObject { ["email"] = Family.NewEmail(), ["password"] = "secret12" }));
             Assert.Equal((401, "INVALID_CREDENTIALS", DesktopText.T("api.code.INVALID_CREDENTIALS")), (wrong.Status, wrong.Code, wrong.Message));
             var weak = await Assert.ThrowsAsync<ApiException>(() => api.Request("POST", "api/v1/auth/register",
-                new JsonObject { ["familyName"] = "F", ["displayName"] = "N", ["email"] = NewEmail(), ["password"] = "short" }));
+                new JsonObject { ["familyName"] = "F", ["displayName"] = "N", ["email"] = Family.NewEmail(), ["password"] = "short" }));
             Assert.Equal((400, "WEAK_PASSWORD"), (weak.Status, weak.Code));
             Assert.False(string.IsNullOrEmpty(weak.Message));
 
@@ -91,7 +89,7 @@ public class LoginTests(ServerFixture server)
                 var offline = await Assert.ThrowsAsync<ApiException>(() => api.Request("GET", "api/v1/family"));
                 Assert.Equal((0, "OFFLINE", DesktopText.T("api.offline")), (offline.Status, offline.Code, offline.Message));
                 using var parent = new ParentService(Store.LoadSettings());
-                Assert.False(await parent.LoginWithEmail(NewEmail(), "secret12"));
+                Assert.False(await parent.LoginWithEmail(Family.NewEmail(), "secret12"));
                 Assert.Equal(DesktopText.T("api.offline"), parent.Banner);
             }
             finally { Environment.SetEnvironmentVariable("TALNETEC_API_URL", server.Url); }

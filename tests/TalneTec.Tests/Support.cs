@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using TalneTec.App;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -112,3 +113,41 @@ public sealed class ServerFixture : IDisposable
 
 [CollectionDefinition("server")]
 public sealed class ServerCollection : ICollectionFixture<ServerFixture> { }
+
+/// <summary>A family on the stand-in and a child's PC paired to it by its code.</summary>
+internal static class Family
+{
+    public const string Pin = "2468", Password = "password123";
+
+    public static string NewEmail(string tag = "") => "p" + tag + Guid.NewGuid().ToString("N")[..10] + "@example.com";
+
+    /// <summary>A signed-in parent of a new family with, unless asked not to, the trial started and the family PIN.</summary>
+    public static async Task<ParentService> NewParent(string email, bool withPin = true, ParentService? parent = null, bool trial = true)
+    {
+        parent ??= new ParentService(new Settings { DeviceId = "dev_parent_" + Guid.NewGuid().ToString("N") });
+        var (ok, _, error) = await parent.RegisterWithEmail("Nguyen", "Me", email, Password);
+        Assert.True(ok, error);
+        if (trial) await parent.StartTrial();
+        if (withPin) await parent.SaveUserPinAsync("", Pin);
+        return parent;
+    }
+
+    /// <summary>The parent types the code the child's PC shows; the PC's status poll takes it from there.</summary>
+    public static async Task Pair(ParentService parent, ChildService child)
+    {
+        await Ui.Until(() => child.PairingCode.StartsWith("ST-"), what: "pairing code");
+        Assert.True(await parent.PairDevice(child.PairingCode, "Minh"), parent.Banner);
+        await Ui.Until(() => child.Active, what: "paired");
+    }
+
+    public static async Task<(ParentService parent, ChildService child, Settings cfg)> Paired(string? email = null, bool withPin = true)
+    {
+        var parent = await NewParent(email ?? NewEmail(), withPin);
+        var cfg = new Settings { Mode = "child" };
+        var child = new ChildService(cfg);
+        child.Start();
+        await Pair(parent, child);
+        await Ui.Until(() => child.Connected, what: "live channel");
+        return (parent, child, cfg);
+    }
+}

@@ -29,9 +29,7 @@ public static class ParentGate
             dlg.Body.Controls.Add(Brand.Label(T("gate.heading"), Brand.Heading));
             if (hint.Length > 0) dlg.Body.Controls.Add(Brand.Label(hint, color: Brand.Muted));
             dlg.Body.Controls.AddRange(fields);
-            var link = new LinkLabel { Text = T(other), AutoSize = true, LinkColor = Brand.CoralDark, Margin = new Padding(2, 4, 2, 4) };
-            link.LinkClicked += (_, _) => otherView();
-            dlg.Body.Controls.Add(link);
+            dlg.Body.Controls.Add(MainForm.Link(T(other), otherView));
             Button main = null!;
             main = dlg.AddButton(T(action), true, async (_, _) =>
             {
@@ -131,12 +129,7 @@ public static class ParentGate
             b.Click += (_, _) => { after = then; dlg.DialogResult = DialogResult.OK; };
             return b;
         }
-        void Line(params Control[] parts)
-        {
-            var row = new FlowLayoutPanel { AutoSize = true, WrapContents = true, Margin = new Padding(0, 2, 0, 2) };
-            row.Controls.AddRange(parts);
-            dlg.Body.Controls.Add(row);
-        }
+        void Line(params Control[] parts) => dlg.Body.Controls.Add(MainForm.Row(parts));
         int[] minutes = [15, 30, 60];
         Line(minutes.Select(n => (Control)Action(T("menu.plus", ("n", n)), () => CommandTypes.GrantExtraTime, new JsonObject { ["grantedMinutes"] = n })).ToArray());
         Line(minutes.Select(n => (Control)Action(T("menu.minus", ("n", n)), () => CommandTypes.ReduceExtraTime, new JsonObject { ["minutes"] = n })).ToArray());

@@ -114,14 +114,14 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>Buttons side by side.</summary>
-    private static FlowLayoutPanel Row(params Control[] parts)
+    internal static FlowLayoutPanel Row(params Control[] parts)
     {
         var row = new FlowLayoutPanel { FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoSize = true, BackColor = Color.Transparent, Margin = new Padding(0, 4, 0, 4) };
         row.Controls.AddRange(parts);
         return row;
     }
 
-    private static LinkLabel Link(string text, Action click)
+    internal static LinkLabel Link(string text, Action click)
     {
         var link = new LinkLabel { Text = text, AutoSize = true, LinkColor = Brand.CoralDark, Margin = new Padding(4, 6, 4, 6), BackColor = Color.Transparent };
         link.LinkClicked += (_, _) => click();
