@@ -107,6 +107,32 @@ public class ChildTests
         });
     }
 
+    // Job 9, the PC's half: with schedules on, as Program.Main turns them on, a saved rule covering now starts the break.
+    [Fact]
+    public void ScheduleCoveringNowStartsTheBreak()
+    {
+        TestData.Fresh();
+        Features.ScheduleEnabled = true;
+        try
+        {
+            Ui.Run(async () =>
+            {
+                var (parent, child, _) = await Family.Paired();
+                var (version, rules, raw) = await parent.LoadPolicy(child.DeviceId);
+                rules.Add(new ScheduleRule { Name = "Bedtime", StartTime = DateTime.Now.AddMinutes(-5).ToString("HH:mm"), EndTime = DateTime.Now.AddMinutes(30).ToString("HH:mm") });
+                Assert.True(await parent.SavePolicy(child.DeviceId, version, raw, rules), parent.Banner);
+                await Ui.Until(() => child.State.IsLocked(DateTime.Now), what: "break");
+                Assert.Equal(DesktopText.T("child.head_schedule", ("name", "Bedtime")), child.Headline);
+                await child.SendHeartbeat();
+                await parent.ReloadAll();
+                Assert.Equal("LOCKED", parent.Devices.Single().LockState);
+                child.Dispose();
+                parent.Dispose();
+            });
+        }
+        finally { Features.ScheduleEnabled = false; }
+    }
+
     // Job 13, this PC's half: with the parent signed in here, the right PIN takes the PC out of the family; a wrong one keeps it paired.
     [Fact]
     public void LeavingTheFamilyNeedsTheRightPin()

@@ -77,6 +77,7 @@ internal static class Program
         }
 
         ApplicationConfiguration.Initialize();
+        Features.ScheduleEnabled = true;   // the desktop program enforces break schedules
         Background.KeepResponsive();
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => Diag.Log("UNHANDLED_UI", e.Exception.GetType().Name + ": " + e.Exception.Message);
