@@ -71,7 +71,7 @@ Post("auth/login", (c, b) =>
 {
     var u = CheckPassword(Str(b["email"]), Str(b["password"]));
     if (!u.Verified) throw new ApiError(403, "EMAIL_NOT_VERIFIED", "Please verify your e-mail first.");
-    if (ChildLocked(Str(b["deviceId"]))) throw new ApiError(409, "CHILD_DEVICE_LOCKED", "This computer is a child's device.");
+    if (ChildLocked(Str(b["deviceId"]), u.FamilyId)) throw new ApiError(409, "CHILD_DEVICE_LOCKED", "This computer is another family's child device.");
     return SignIn(u, Str(b["deviceId"]));
 });
 Post("auth/refresh", (c, b) =>
@@ -393,7 +393,7 @@ Post("commands/submit", (c, b) =>
     var target = Str(b["targetDeviceId"]);
     if (target is null || !Devices.TryGetValue(target, out var d) || d.Removed || d.FamilyId != f.Id)
         throw new ApiError(404, local is null ? "DEVICE_NOT_FOUND" : "THIS_DEVICE_NOT_MANAGED", "No such device in this family.");
-    if (Paused(f)) throw new ApiError(402, "ENTITLEMENT_PAUSED", "No active plan or trial: controls are paused.");
+    if (!Active(f)) throw new ApiError(402, "ENTITLEMENT_PAUSED", "No active plan or trial: controls are paused.");
     var cmd = Record(f, d, id, type, b["payload"], Int(b["ttlSeconds"]) ?? 900);
     if (local is not null) LocalDone(cmd, d, local);
     else { NoteLimit(d, type); Deliver(cmd); }

@@ -152,9 +152,10 @@ static class S
         return p.Length == 2 ? (p[0], p[1]) : throw new ApiError(401, "DEVICE_UNAUTHENTICATED", "Device credentials missing.");
     }
 
-    /// True when the install id is a paired child machine: no parent may sign in there.
-    public static bool ChildLocked(string? deviceId) =>
-        deviceId is not null && Devices.TryGetValue(deviceId, out var d) && !d.Removed && d.Mode == "child";
+    /// True when the install id is a paired child machine of another family than the account's: only its own
+    /// family's parents may sign in there (a new account's family is never the machine's).
+    public static bool ChildLocked(string? deviceId, string? familyId = null) =>
+        deviceId is not null && Devices.TryGetValue(deviceId, out var d) && !d.Removed && d.Mode == "child" && d.FamilyId != familyId;
 
     public static void Revoke(Session s)
     {
@@ -205,7 +206,9 @@ static class S
     };
 
     // ---- billing ----
-    public static bool Paused(Family f) => !(f.TrialUntil > DateTime.UtcNow);
+    public static bool Active(Family f) => f.TrialUntil > DateTime.UtcNow;
+    /// Paused once the trial has ended; a family that never had one is not paused (but has no active plan either).
+    public static bool Paused(Family f) => f.TrialUntil <= DateTime.UtcNow;
 
     /// <summary>The family's plan: the trial while it runs, otherwise none (nothing here grants a paid plan).</summary>
     public static JsonObject Entitlement(Family f)
@@ -219,7 +222,7 @@ static class S
             ["planLabel"] = trial ? "Trial" : "None",
             ["status"] = trial ? "TRIAL_ACTIVE" : f.TrialUntil is null ? "NONE" : "EXPIRED",
             ["limit"] = limit, ["used"] = used,
-            ["paused"] = !trial, ["overLimit"] = limit > 0 && used > limit, ["enforced"] = trial,
+            ["paused"] = Paused(f), ["overLimit"] = limit > 0 && used > limit, ["enforced"] = trial,
             ["expiresAt"] = trial ? f.TrialUntil!.Value.ToString("o") : null,
             ["internalTrial"] = new JsonObject
             {

@@ -133,7 +133,8 @@ public class ChildTests
         finally { Features.ScheduleEnabled = false; }
     }
 
-    // Job 13, this PC's half: with the parent signed in here, the right PIN takes the PC out of the family; a wrong one keeps it paired.
+    // Job 13, this PC's half: on the paired PC only its own family's parent may sign in; then the right PIN takes
+    // the PC out of the family and a wrong one keeps it paired.
     [Fact]
     public void LeavingTheFamilyNeedsTheRightPin()
     {
@@ -143,9 +144,14 @@ public class ChildTests
             using var show = new EventWaitHandle(false, EventResetMode.AutoReset);
             var tray = new TrayContext(false, show);
             tray.ChooseMode("child");
-            await Family.NewParent(Family.NewEmail(), parent: tray.Parent);
-            await Family.Pair(tray.Parent!, tray.Child!);
-            Assert.NotNull(tray.Parent!.AccessTokenForDeviceAction);
+            string email = Family.NewEmail(), other = Family.NewEmail();
+            using var parent = await Family.NewParent(email);
+            (await Family.NewParent(other, withPin: false, trial: false)).Dispose();
+            await Family.Pair(parent, tray.Child!);
+            Assert.False(await tray.Parent!.LoginWithEmail(other, Family.Password));
+            Assert.Equal(DesktopText.T("auth.device_locked"), tray.Parent.Banner);
+            Assert.True(await tray.Parent.LoginWithEmail(email, Family.Password), tray.Parent.Banner);
+            Assert.NotNull(tray.Parent.AccessTokenForDeviceAction);
 
             using (DismissMessages()) Assert.False(await tray.LeaveFamily("1357"));
             Assert.True(tray.ThisDeviceManaged);

@@ -82,6 +82,7 @@ public class FamilyTests(ServerFixture server)
         var (id, auth) = await Child(p);
         var e = p.Entitlement!;
         Assert.True(e.IsExpiredOrNone && e.TrialEligible);
+        Assert.Equal(DesktopText.T("plan.none_head", ("total", 14)), e.HeadlineText);
         Assert.Equal(EntitlementAccessState.ExpiredOrNone, p.EntitlementAccessState);
         Assert.Equal(DesktopText.T("plan.trial_offer", ("total", 14)), e.DetailText);
         await p.Send("LOCK_APP", id);
