@@ -214,7 +214,7 @@ static class S
     public static JsonObject Entitlement(Family f)
     {
         var now = DateTime.UtcNow;
-        bool trial = f.TrialUntil > now;
+        bool trial = Active(f);
         int limit = trial ? 5 : 0, used = FamilyDevices(f.Id).Count();
         return new JsonObject
         {
