@@ -8,6 +8,7 @@ public class ChildTests
 {
     // Job 11: Welcome → "Child's own device" shows a code; the parent adds the PC by it; the PC turns to the child card.
     // Removed by the parent, the PC gets 410 DEVICE_REMOVED on its next call, drops its pairing and shows a new code.
+    // A code asked for while the server can't be reached is not asked again once the user went back to Welcome.
     [Fact]
     public void PairingByCodeLeadsToTheChildCardUntilRemoved()
     {
@@ -16,6 +17,15 @@ public class ChildTests
         {
             using var show = new EventWaitHandle(false, EventResetMode.AutoReset);
             var tray = new TrayContext(false, show);
+            var url = Environment.GetEnvironmentVariable("TALNETEC_API_URL");
+            Environment.SetEnvironmentVariable("TALNETEC_API_URL", "http://127.0.0.1:9");
+            tray.WelcomeChildCard();
+            await Ui.Until(() => tray.Child!.Note != null, what: "offline note");
+            tray.ChooseMode("");
+            Environment.SetEnvironmentVariable("TALNETEC_API_URL", url);
+            await Task.Delay(16_000);
+            Assert.Equal("", Store.LoadSettings().PendingSecretProtected);
+
             tray.WelcomeChildCard();
             Assert.Equal(ScreenRouter.Screen.Pairing, tray.Route());
             var parent = await Family.NewParent(Family.NewEmail());

@@ -210,7 +210,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Single((await p.LoadSessions())!.Value.sessions);
     });
 
-    // Job 16: the family's new name is kept here and on the server.
+    // Job 16: the family's new name is kept here and on the server, cut to 60 characters in both.
     [Fact]
     public void RenameTheFamily() => Ui.Run(async () =>
     {
@@ -219,6 +219,8 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal("Nguyen Tran", p.FamilyName);
         Assert.Equal("Nguyen Tran", Store.LoadSettings().ParentFamilyName);
         Assert.Equal(DesktopText.T("family.renamed", ("name", "Nguyen Tran")), p.Banner);
+        await p.RenameFamily(new string('x', 70));
+        Assert.Equal(new string('x', 60), Store.LoadSettings().ParentFamilyName);
     });
 
     // Job 17: deleting the account asks the password again, then signs out for good.

@@ -63,7 +63,40 @@ public class LoginTests(ServerFixture server)
                 Assert.False(forgetful.SignedIn);
                 Assert.Equal(("", ""), (Store.LoadSettings().ParentAccessProtected, Store.LoadSettings().ParentRefreshProtected));
             }
+            // An expired access token while the refresh can't reach the server keeps the stored sign-in.
+            var tokens = (await new ApiClient().Request("POST", "api/v1/auth/login", new JsonObject { ["email"] = email, ["password"] = "secret12" }))["tokens"]!;
+            var stale = new Settings { RememberLogin = true, ParentAccessProtected = Store.Protect("expired"), ParentRefreshProtected = Store.Protect(tokens["refreshToken"]!.ToString()) };
+            using (var offline = new ParentService(stale))
+            {
+                var down = Down();
+                Environment.SetEnvironmentVariable("TALNETEC_API_URL", "http://" + down.LocalEndpoint);
+                try { Assert.Null(await offline.LoadSessions()); }
+                finally { Environment.SetEnvironmentVariable("TALNETEC_API_URL", server.Url); down.Stop(); }
+                Assert.Equal(DesktopText.T("api.offline"), offline.Banner);
+                Assert.True(await offline.LoadSessions() != null, offline.Banner);
+            }
         });
+    }
+
+    /// <summary>A server that answers 401 to every call and drops the connection of a token refresh.</summary>
+    private static System.Net.Sockets.TcpListener Down()
+    {
+        var down = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        down.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var c = await down.AcceptTcpClientAsync();
+                var s = c.GetStream();
+                var head = new byte[8192];
+                var n = await s.ReadAsync(head, 0, head.Length);
+                if (System.Text.Encoding.ASCII.GetString(head, 0, n).Contains("/auth/refresh ")) continue;
+                var reply = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                await s.WriteAsync(reply, 0, reply.Length);
+            }
+        });
+        return down;
     }
 
     // The errors the cards show: status and code from the server, catalogue copy for a known code,

@@ -138,9 +138,10 @@ public static class Brand
             b.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             b.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
             b.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
-            // Re-apply size and text after adding the image.
-            b.Width = b.Width;
-            b.Text = b.Text;
+            // Re-apply the text after adding the image, so the height is measured again.
+            var text = b.Text;
+            b.Text = "";
+            b.Text = text;
         }
         return b;
     }

@@ -424,10 +424,10 @@ public static class DesktopText
             "受限应用只能在该设备上修改（设置 › 管理受限应用）。",
             "Las apps limitadas solo se cambian en ese mismo equipo (Ajustes › Gestionar apps limitadas).",
             "Os apps limitados só podem ser alterados no próprio dispositivo (Configurações › Gerenciar apps limitados).",
-            "Les applis limitées ne peuvent être modifiées que sur l'appareil lui-même (Paramètres › Gérer les applis limitées).",
+            "Les applis limitées ne peuvent être modifiées que sur l'appareil lui-même (Réglages › Gérer les applis limitées).",
             "제한된 앱은 해당 기기에서만 변경할 수 있어요 (설정 › 제한할 앱 관리).",
-            "Aplikasi yang dibatasi hanya bisa diubah di perangkat itu sendiri (Pengaturan › Kelola aplikasi yang dibatasi).",
-            "受限應用程式只能在該裝置上修改（設定 › 管理受限應用程式）。",
+            "Aplikasi yang dibatasi hanya bisa diubah di perangkat itu sendiri (Setelan › Kelola aplikasi yang dibatasi).",
+            "受限應用程式只能在該裝置上修改（設定 › 管理受限的應用程式）。",
             "Ograniczane aplikacje można zmienić tylko na tym urządzeniu (Ustawienia › Zarządzaj ograniczanymi aplikacjami).",
         },
 

@@ -333,9 +333,10 @@ public sealed class ParentService : IDisposable
     {
         var clean = name.Trim();
         if (clean.Length == 0) return;
+        if (clean.Length > 60) clean = clean[..60];
         try
         {
-            await Call("PUT", "api/v1/family", new JsonObject { ["familyName"] = clean.Length <= 60 ? clean : clean[..60] });
+            await Call("PUT", "api/v1/family", new JsonObject { ["familyName"] = clean });
             _cfg.ParentFamilyName = clean;
             Store.Save(_cfg);
             Banner = DesktopText.T("family.renamed", ("name", clean));
@@ -401,7 +402,7 @@ public sealed class ParentService : IDisposable
             Store.Save(_cfg);
             return true;
         }
-        catch (ApiException e)
+        catch (ApiException e) when (e.Status != 0)
         {
             Logout();
             // Classify the server's verdict instead of always blaming the account's age.
