@@ -6,7 +6,7 @@ using TalneTec.Core;
 [Collection("server")]
 public class ChildTests
 {
-    // Job 11: Welcome → "Child's own device" shows a code; the parent adds the PC by it; the PC turns to the child card.
+    // Welcome → "Child's own device" shows a code; the parent adds the PC by it; the PC turns to the child card.
     // Removed by the parent, the PC gets 410 DEVICE_REMOVED on its next call, drops its pairing and shows a new code.
     // A code asked for while the server can't be reached is not asked again once the user went back to Welcome.
     [Fact]
@@ -48,7 +48,7 @@ public class ChildTests
         });
     }
 
-    // Job 19: a lock from the parent closes a process named like a listed app and is reported; a repeated id counts once; unlock lifts it.
+    // A lock from the parent closes a process named like a listed app and is reported; a repeated id counts once; unlock lifts it.
     [Fact]
     public void LockClosesListedAppsUntilUnlocked()
     {
@@ -86,7 +86,7 @@ public class ChildTests
         });
     }
 
-    // Job 8: the child asks, the parent approves (the grant arrives) or declines (the child is told).
+    // The child asks, the parent approves (the grant arrives) or declines (the child is told).
     [Fact]
     public void AskingForTimeGetsTheParentsAnswer()
     {
@@ -117,7 +117,7 @@ public class ChildTests
         });
     }
 
-    // Job 9, the PC's half: with schedules on, as Program.Main turns them on, a saved rule covering now starts the break.
+    // The break schedule on this PC: with schedules on, as Program.Main turns them on, a saved rule covering now starts the break.
     [Fact]
     public void ScheduleCoveringNowStartsTheBreak()
     {
@@ -143,7 +143,7 @@ public class ChildTests
         finally { Features.ScheduleEnabled = false; }
     }
 
-    // Job 13, this PC's half: on the paired PC only its own family's parent may sign in; then the right PIN takes
+    // Removing this PC from its family: on the paired PC only its own family's parent may sign in; then the right PIN takes
     // the PC out of the family and a wrong one keeps it paired.
     [Fact]
     public void LeavingTheFamilyNeedsTheRightPin()

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 using TalneTec.App;
 using TalneTec.Core;
 
-/// The rules every job rests on: commands, lock reasons, routing, borrowing, the PIN gate, the store.
+/// The rules the app rests on: commands, lock reasons, routing, borrowing, the PIN gate, the store.
 public class CoreRulesTests
 {
     private static readonly DateTime Now = new(2026, 12, 10, 15, 0, 0);

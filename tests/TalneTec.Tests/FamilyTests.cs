@@ -35,7 +35,7 @@ public class FamilyTests(ServerFixture server)
 
     private async Task<JsonArray> Pending(string auth) => (JsonArray)(await Call("GET", "commands/pending", auth))["pendingCommands"]!;
 
-    // Job 6: a paired device shows its state, usage and time left; a sent command is in the history.
+    // A paired device shows its state, usage and time left; a sent command is in the history.
     [Fact]
     public void DevicesShowUsageTimeLeftAndHistory() => Ui.Run(async () =>
     {
@@ -54,7 +54,7 @@ public class FamilyTests(ServerFixture server)
         Assert.NotNull(h.CreatedAt);
     });
 
-    // Job 7: limits on and off, lock now, plus and minus reach the device in order.
+    // Limits on and off, lock now, plus and minus reach the device in order.
     [Fact]
     public void CommandsReachTheDevice() => Ui.Run(async () =>
     {
@@ -74,7 +74,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal(15, (int)pending[4]!["payload"]!["minutes"]!);
     });
 
-    // Job 18 with job 7's refusal: no plan gives the upgrade state and refused commands; the trial unlocks them.
+    // No plan gives the upgrade state and refused commands; the trial unlocks them.
     [Fact]
     public void NoPlanRefusesCommandsUntilTheTrial() => Ui.Run(async () =>
     {
@@ -96,7 +96,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Single(await Pending(auth));
     });
 
-    // Job 8: the child asks; approve sends the minutes to the device, decline sends nothing.
+    // The child asks; approve sends the minutes to the device, decline sends nothing.
     [Fact]
     public void TimeRequestsApproveAndDecline() => Ui.Run(async () =>
     {
@@ -117,7 +117,7 @@ public class FamilyTests(ServerFixture server)
         }
     });
 
-    // Job 9: the schedule is loaded, saved over its version, and a save over a stale version is refused.
+    // The schedule is loaded, saved over its version, and a save over a stale version is refused.
     [Fact]
     public void ScheduleSavesAndRefusesAStaleVersion() => Ui.Run(async () =>
     {
@@ -136,7 +136,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal(DesktopText.T("schedule.conflict"), p.Banner);
     });
 
-    // Job 10: another device's limited apps, as it reported them, for the read-only view.
+    // Another device's limited apps, as it reported them, for the read-only view.
     [Fact]
     public void AppsOfAnotherDeviceAsReported() => Ui.Run(async () =>
     {
@@ -155,7 +155,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal(("BLOCKLIST", 2), (apps.mode, apps.blocked.Count));
     });
 
-    // Job 13: rename a device, then remove it: it leaves the list and the device is told it was removed.
+    // Rename a device, then remove it: it leaves the list and the device is told it was removed.
     [Fact]
     public void RenameAndRemoveADevice() => Ui.Run(async () =>
     {
@@ -169,7 +169,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal("DEVICE_REMOVED", (await Call("GET", "commands/pending", auth))["code"]?.ToString());
     });
 
-    // Job 14: create, verify, change and reset the parent PIN.
+    // Create, verify, change and reset the parent PIN.
     [Fact]
     public void ParentPinCreateVerifyChangeReset() => Ui.Run(async () =>
     {
@@ -187,7 +187,7 @@ public class FamilyTests(ServerFixture server)
         await p.VerifyUserPinAsync("2468");
     });
 
-    // Job 15: the signed-in devices; signing out the others asks the password, a cancelled prompt refuses.
+    // The signed-in devices; signing out the others asks the password, a cancelled prompt refuses.
     [Fact]
     public void SessionsSignOutOthersWithThePassword() => Ui.Run(async () =>
     {
@@ -210,7 +210,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Single((await p.LoadSessions())!.Value.sessions);
     });
 
-    // Job 16: the family's new name is kept here and on the server, cut to 60 characters in both.
+    // The family's new name is kept here and on the server, cut to 60 characters in both.
     [Fact]
     public void RenameTheFamily() => Ui.Run(async () =>
     {
@@ -223,7 +223,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal(new string('x', 60), Store.LoadSettings().ParentFamilyName);
     });
 
-    // Job 17: deleting the account asks the password again, then signs out for good.
+    // Deleting the account asks the password again, then signs out for good.
     [Fact]
     public void DeleteTheAccountWithThePassword() => Ui.Run(async () =>
     {
@@ -234,7 +234,7 @@ public class FamilyTests(ServerFixture server)
         Assert.Equal(DesktopText.T("account.deleted"), p.Banner);
     });
 
-    // Job 2: the chosen language speaks at once and is kept in the settings.
+    // The chosen language speaks at once and is kept in the settings.
     [Fact]
     public void LanguageIsAppliedAndKept()
     {
@@ -253,7 +253,7 @@ public class FamilyTests(ServerFixture server)
         finally { LanguagePreference.Apply(""); }
     }
 
-    // Job 12 (the enrolment half; the PIN dialog is the window's): this PC joins its family and runs commands itself.
+    // Lending this PC (the enrolment half; the PIN dialog is the window's): this PC joins its family and runs commands itself.
     [Fact]
     public void ThisPcEnrolsAndRunsItsCommandsLocally()
     {

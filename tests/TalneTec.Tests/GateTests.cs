@@ -10,7 +10,7 @@ public class GateTests
 
     private static string T(string key, params (string, object)[] args) => DesktopText.T(key, args);
 
-    // Job 20: the right PIN opens the gate and the action on this PC reaches the family's history; a wrong PIN is refused;
+    // The right PIN opens the gate and the action on this PC reaches the family's history; a wrong PIN is refused;
     // offline the stored verifiers decide, the report waits in local_reports.json and goes out with the next one.
     [Fact]
     public void GateChecksThePinAndReportsLocalActions()

@@ -4,7 +4,7 @@ using TalneTec.Core;
 
 public class HatDeTests
 {
-    // Job 21: a reminder cue plays in the overlay, is drawn frame by frame, is replaced by a new cue and closes itself.
+    // A reminder cue plays in the overlay, is drawn frame by frame, is replaced by a new cue and closes itself.
     [Fact]
     public void CuePlaysInTheOverlayAndClosesItself()
     {

@@ -5,7 +5,7 @@ using TalneTec.Core;
 [Collection("server")]
 public class LoginTests(ServerFixture server)
 {
-    // Job 3: a family registers as the registration card calls it and is signed in; an address that
+    // A family registers as the registration card calls it and is signed in; an address that
     // needs confirmation gets the "check your email" answer and can ask for the email again.
     [Fact]
     public void RegistersFamilyAndResendsConfirmation()
@@ -26,7 +26,7 @@ public class LoginTests(ServerFixture server)
         });
     }
 
-    // Job 4: email sign-in, "remember sign-in" across a restart, sign-out, forgot password.
+    // Email sign-in, "remember sign-in" across a restart, sign-out, forgot password.
     [Fact]
     public void SignsInRemembersAndSignsOut()
     {

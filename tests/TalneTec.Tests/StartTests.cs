@@ -3,7 +3,7 @@ using TalneTec.Core;
 
 public class StartTests
 {
-    // Job 1: the tray program starts on the Welcome card; choosing a side changes the route.
+    // The tray program starts on the Welcome card; choosing a side changes the route.
     [Fact]
     public void StartsOnWelcomeAndChoosingChildLeadsToPairing()
     {

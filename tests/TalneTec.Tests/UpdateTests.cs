@@ -79,7 +79,7 @@ public class UpdateTests(ServerFixture server)
         Assert.Equal(expected, e.Error);
     }
 
-    // Job 22: the tray's check against the server: no manifest, then one not signed by the product's key.
+    // The tray's check against the server: no manifest, then one not signed by the product's key.
     [Fact]
     public void CheckForUpdatesSaysNoInfoThenInvalid()
     {
