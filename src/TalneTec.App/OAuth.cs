@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using System.Web;
 using Microsoft.Win32;
 using TalneTec.Core;
-using H = System.Net.Http;
 
 namespace TalneTec.App;
 
@@ -33,7 +32,7 @@ public static class OAuth
         "YOUR_GOOGLE_CLIENT_ID";
 
     // HttpClient riêng cho OAuth, hết hạn sau 20 giây.
-    private static readonly H.HttpClient httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient httpClient = new() { Timeout = TimeSpan.FromSeconds(20) };
     private static TaskCompletionSource<Uri>? pending;
 
     /// <summary>
@@ -219,14 +218,14 @@ public static class OAuth
             + "&code_challenge=" + challenge
             + "&code_challenge_method=S256";
 
-        var browser = await Browser(authUrl);
-        var code = HttpUtility.ParseQueryString(browser.Query)["code"];
+        var callbackUri = await Browser(authUrl);
+        var code = HttpUtility.ParseQueryString(callbackUri.Query)["code"];
         if (string.IsNullOrEmpty(code))
             throw new ApiException(0, null, "Google chưa trả về mã xác thực.");
 
         var resp = await httpClient.PostAsync(
             "https://oauth2.googleapis.com/token",
-            new H.FormUrlEncodedContent(new Dictionary<string, string>
+            new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["code"] = code,
                 ["client_id"] = GoogleClientId,
@@ -235,8 +234,8 @@ public static class OAuth
                 ["code_verifier"] = verifier,
             }));
 
-        var jdoc = JsonNode.Parse(await resp.Content.ReadAsStringAsync()) as JsonObject;
-        var idToken = jdoc?["id_token"]?.ToString();
+        var tokenResponse = JsonNode.Parse(await resp.Content.ReadAsStringAsync()) as JsonObject;
+        var idToken = tokenResponse?["id_token"]?.ToString();
         if (string.IsNullOrEmpty(idToken))
             throw new ApiException(0, null, "Google chưa trả về thông tin đăng nhập.");
         return idToken!;
@@ -262,9 +261,9 @@ public static class OAuth
             authUrl += "&state=" + Uri.EscapeDataString(state);
         }
 
-        var browser = await Browser(authUrl);
+        var callbackUri = await Browser(authUrl);
 
-        return HttpUtility.ParseQueryString(browser.Query);
+        return HttpUtility.ParseQueryString(callbackUri.Query);
     }
 }
 
@@ -294,11 +293,11 @@ public sealed class FamilyDevice
     public static FamilyDevice? From(JsonNode? n)
     {
         var o = n as JsonObject;
-        long L(string k) =>
+        long ReadLong(string k) =>
             (o?[k] as JsonValue) is { } v && v.TryGetValue<double>(out var d) ? (long)d : 0L;
         if (o?["device_id"]?.ToString() is not { } id) return null;
 
-        var d = new FamilyDevice
+        return new FamilyDevice
         {
             Id = id,
             Name = o?["device_name"]?.ToString() is { Length: > 0 } nm ? nm : DesktopText.T("platform.device"),
@@ -306,17 +305,15 @@ public sealed class FamilyDevice
             LiveOnline = o?["liveOnline"]?.GetValue<bool>() ?? false,
             LastSeenSecondsAgo = (o?["lastSeenSecondsAgo"] as JsonValue) is { } a && a.TryGetValue<double>(out var s) ? (long)s : null,
             LockState = o?["lockState"]?.ToString(),
-            LockUntilEpoch = L("lockUntilEpoch"),
-            ServerNowEpoch = L("serverNowEpoch"),
-            UsageSecondsToday = L("usageSecondsToday"),
+            LockUntilEpoch = ReadLong("lockUntilEpoch"),
+            ServerNowEpoch = ReadLong("serverNowEpoch"),
+            UsageSecondsToday = ReadLong("usageSecondsToday"),
             UsageReported = o?["usageReported"]?.GetValue<bool>() ?? false,
-            ScheduleCount = (int)L("scheduleCount"),
-            ManagedAppCount = (int)L("managedAppCount"),
-            LimitEnabled = (o?["limitEnabled"] as JsonValue) is { } e && e.TryGetValue<bool>(out var kv) ? kv : null,
+            ScheduleCount = (int)ReadLong("scheduleCount"),
+            ManagedAppCount = (int)ReadLong("managedAppCount"),
+            LimitEnabled = (o?["limitEnabled"] as JsonValue) is { } e && e.TryGetValue<bool>(out var enabled) ? enabled : null,
             ReceivedAt = DateTime.UtcNow,
         };
-
-        return d;
     }
 
     /// <summary>Thời gian còn lại ở máy con, đã bù thời gian trôi từ lúc nhận.</summary>

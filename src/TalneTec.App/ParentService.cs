@@ -47,7 +47,7 @@ public sealed class ParentService : IDisposable
     private readonly ApiClient _api = new();
     private readonly Settings _cfg;
     private readonly System.Threading.SynchronizationContext _ui;
-    private TalneTec.Core.RealtimeClient? _rt;
+    private RealtimeClient? _rt;
     private readonly System.Windows.Forms.Timer _refresh = new();
     public bool SignedIn { get; private set; }
     /// Whether the live channel is open right now (reported by RealtimeClient).
@@ -216,10 +216,9 @@ public sealed class ParentService : IDisposable
     {
         try
         {
-            string clean = email.Trim();
             var json = await _api.Request("POST", "api/v1/auth/login", new JsonObject
             {
-                ["email"] = clean,
+                ["email"] = email.Trim(),
                 ["password"] = password,
                 ["deviceId"] = InstallId
             });
@@ -377,9 +376,9 @@ public sealed class ParentService : IDisposable
         }
         catch (ApiException e) when (e.Code is "INVALID_CREDENTIALS" or "PASSWORD_NOT_SET" or "REAUTH_LOCKED")
         {
-            var code = e.Code == "PASSWORD_NOT_SET" ? "reauth.not_set"
+            var messageKey = e.Code == "PASSWORD_NOT_SET" ? "reauth.not_set"
                 : e.Code == "REAUTH_LOCKED" ? "reauth.locked" : "reauth.invalid";
-            throw new ApiException(e.Status, e.Code, DesktopText.T(code));
+            throw new ApiException(e.Status, e.Code, DesktopText.T(messageKey));
         }
         await attempt();
     }
@@ -470,15 +469,15 @@ public sealed class ParentService : IDisposable
         // Refresh the family label from the server (the login payload may not carry it).
         try
         {
-            var me = await Call("GET", "api/v1/family");
-            _cfg.ParentFamilyName = me["family"]?["familyName"]?.ToString() ?? "";
-            _cfg.ParentFamilyId = me["family"]?["familyId"]?.ToString() ?? _cfg.ParentFamilyId;
+            var response = await Call("GET", "api/v1/family");
+            _cfg.ParentFamilyName = response["family"]?["familyName"]?.ToString() ?? "";
+            _cfg.ParentFamilyId = response["family"]?["familyId"]?.ToString() ?? _cfg.ParentFamilyId;
             Store.Save(_cfg);
         }
         catch (ApiException) { }
         await ReloadAll();
         _rt?.Dispose();
-        _rt = new TalneTec.Core.RealtimeClient(() =>
+        _rt = new RealtimeClient(() =>
         {
             var access = Access;
             if (access is null || _cfg.ParentFamilyId.Length == 0) return null;
@@ -504,13 +503,13 @@ public sealed class ParentService : IDisposable
         {
             // Any change re-plans the tick. On RECONNECT, reload too: signals missed during the
             // gap must not leave the UI behind the server until the next user action.
-            bool was = Connected;
+            bool wasConnected = Connected;
             Connected = c;
             Raise();
             _ui.Post(async _ =>
             {
                 ScheduleRefresh();
-                if (c && !was) await ReloadAll();
+                if (c && !wasConnected) await ReloadAll();
             }, null);
         };
         // Token revoked → re-authenticate (tokens, then the reconnect) once.
