@@ -160,7 +160,7 @@ public static class CommandProcessor
         var mins = Math.Clamp(minutes, 1, 1440);
         var baseTime = s.TempAllowedUntil is { } cur && cur > now ? cur : now;
         var target = baseTime.AddMinutes(mins);
-        var ceiling = now.AddMinutes(180);
+        var ceiling = now.AddMinutes(Features.MaxExtraMinutes);
         s.TempAllowedUntil = target > ceiling ? ceiling : target;
         s.Paused = false;
         s.ManualLock = true;
@@ -169,6 +169,6 @@ public static class CommandProcessor
                                   SideEffect.SendHeartbeat, Duplicate: false);
     }
 
-    internal static CommandOutcome Applied(string d, SideEffect e = SideEffect.SendHeartbeat) =>
-        new("APPLIED", d, e, Duplicate: false);
+    internal static CommandOutcome Applied(string detail, SideEffect effect = SideEffect.SendHeartbeat) =>
+        new("APPLIED", detail, effect, Duplicate: false);
 }

@@ -6,7 +6,7 @@ namespace TalneTec.Core;
 /// </summary>
 public static class DesktopText
 {
-    private static readonly Dictionary<string, string[]> S = Merge(new()
+    private static readonly Dictionary<string, string[]> Table = Merge(new()
     {
         ["settings.title"] = new[] { "Cài đặt", "Settings", "设置", "Ajustes", "Configurações", "Réglages", "설정", "Setelan", "設定", "Ustawienia" },
         ["settings.add_device"] = new[] { "Thêm thiết bị", "Add device", "添加设备", "Añadir dispositivo", "Adicionar dispositivo", "Ajouter un appareil", "기기 추가", "Tambah perangkat", "新增裝置", "Dodaj urządzenie" },
@@ -453,7 +453,7 @@ public static class DesktopText
         return core;
     }
 
-    public static IReadOnlyCollection<string> Keys => S.Keys;
+    public static IReadOnlyCollection<string> Keys => Table.Keys;
 
     public static string LanguageTag(DesktopLang lang) => lang switch
     {
@@ -489,10 +489,10 @@ public static class DesktopText
 
     public static string T(DesktopLang lang, string key, params (string Name, object Value)[] args)
     {
-        if (!S.TryGetValue(key, out var row)) return key;
+        if (!Table.TryGetValue(key, out var row)) return key;
         var i = (int)lang;
         var text = i >= 0 && i < row.Length ? row[i] : "";
-        if (string.IsNullOrEmpty(text)) text = row[1];
+        if (string.IsNullOrEmpty(text)) text = row[(int)DesktopLang.En];
         foreach (var (name, value) in args)
             text = text.Replace("{" + name + "}", value?.ToString() ?? "");
         return text;
@@ -503,5 +503,5 @@ public static class DesktopText
             .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value)
             .OrderBy(x => x);
 
-    public static string[] Row(string key) => S[key];
+    public static string[] Row(string key) => Table[key];
 }
