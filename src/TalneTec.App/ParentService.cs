@@ -841,7 +841,7 @@ public sealed class ParentService : IDisposable
         try
         {
             await Call("POST", "api/v1/policies/update", body);
-            await Send("APPLY_POLICY", deviceId, new JsonObject { ["reason"] = "schedule-changed" });
+            await Send(CommandTypes.ApplyPolicy, deviceId, new JsonObject { ["reason"] = "schedule-changed" });
             Banner = DesktopText.T("schedule.saved", ("device", DeviceName(deviceId)));
             return true;
         }

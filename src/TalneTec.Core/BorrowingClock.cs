@@ -46,5 +46,5 @@ public static class BorrowingClock
         return o;
     }
 
-    public static bool IsRestrictive(string type) => type is "LOCK_APP" or "DEVICE_LOCK" or "REQUEST_IMMEDIATE_RESTRICTION" or "RESTORE_RESTRICTIONS" or "REDUCE_EXTRA_TIME";
+    public static bool IsRestrictive(string type) => type is CommandTypes.LockApp or CommandTypes.DeviceLock or CommandTypes.RequestImmediateRestriction or CommandTypes.RestoreRestrictions or CommandTypes.ReduceExtraTime;
 }

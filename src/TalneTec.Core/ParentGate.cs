@@ -137,14 +137,14 @@ public static class AppPickerRules
     /// an empty list otherwise; a stored empty list stays empty. The managed
     /// list goes to the active tab, the other tab starts empty.
     /// </summary>
-    public static (string Mode, HashSet<string> Managed, HashSet<string> Other) Start(
+    public static (string Mode, HashSet<string> Blocked, HashSet<string> Allowed) Start(
         string storedMode, IEnumerable<string>? managed)
     {
         string mode = storedMode == Allowlist ? Allowlist : Blocklist;
-        var lists = new HashSet<string>(managed ?? (mode == Blocklist ? AppRestrictionPolicy.DefaultBlocklist : Array.Empty<string>()),
+        var managedSet = new HashSet<string>(managed ?? (mode == Blocklist ? AppRestrictionPolicy.DefaultBlocklist : Array.Empty<string>()),
                                         StringComparer.OrdinalIgnoreCase);
         var other = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        return mode == Allowlist ? (mode, other, lists) : (mode, lists, other);
+        return mode == Allowlist ? (mode, other, managedSet) : (mode, managedSet, other);
     }
 
     public static string Check(string tab, ISet<string> blocked, ISet<string> allowed, IEnumerable<string> ids)
@@ -159,10 +159,10 @@ public static class AppPickerRules
         return mode;
     }
 
-    public static System.Text.Json.Nodes.JsonObject Payload(IEnumerable<string> managed, string mode) => new()
+    public static JsonObject Payload(IEnumerable<string> managed, string mode) => new()
     {
-        ["managedPackages"] = new System.Text.Json.Nodes.JsonArray(managed.Select(x => (System.Text.Json.Nodes.JsonNode)x).ToArray()),
-        ["otherModePackages"] = new System.Text.Json.Nodes.JsonArray(),
+        ["managedPackages"] = new JsonArray(managed.Select(x => (JsonNode)x).ToArray()),
+        ["otherModePackages"] = new JsonArray(),
         ["restrictionMode"] = mode == Allowlist ? Allowlist : Blocklist,
     };
 

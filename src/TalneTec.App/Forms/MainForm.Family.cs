@@ -136,10 +136,10 @@ public sealed partial class MainForm
         Task Send(string type, JsonObject? payload = null) => p.Send(type, d.Id, payload);
         var plan = LimitButtons.Decide(d.LimitOn, d.LockState ?? "");
         var limits = Row(FamilyButton(T(plan.MainLabelKey), () => Send(plan.MainType), filled: true, icon: plan.MainIcon));
-        if (plan.ShowLockNow) limits.Controls.Add(FamilyButton(T("limit.lock_now"), () => Send("LOCK_APP"), icon: "lock"));
+        if (plan.ShowLockNow) limits.Controls.Add(FamilyButton(T("limit.lock_now"), () => Send(CommandTypes.LockApp), icon: "lock"));
         var minutes = new[] { 15, 30, 60 };
-        var time = Row([.. minutes.Select(n => FamilyButton(T("menu.plus", ("n", n)), () => Send("GRANT_EXTRA_TIME", new JsonObject { ["grantedMinutes"] = n }))),
-            .. minutes.Select(n => FamilyButton(T("menu.minus", ("n", n)), () => Send("REDUCE_EXTRA_TIME", new JsonObject { ["minutes"] = n })))]);
+        var time = Row([.. minutes.Select(n => FamilyButton(T("menu.plus", ("n", n)), () => Send(CommandTypes.GrantExtraTime, new JsonObject { ["grantedMinutes"] = n }))),
+            .. minutes.Select(n => FamilyButton(T("menu.minus", ("n", n)), () => Send(CommandTypes.ReduceExtraTime, new JsonObject { ["minutes"] = n })))]);
         var schedule = FamilyButton(T("schedule.button", ("n", d.ScheduleCount)), () => ShowScheduleDialog(d));
         var apps = FamilyButton(T("settings.pick_apps"), () => d.IsThisDevice ? PickThisDeviceApps() : ShowOtherDeviceApps(d), icon: "apps");
         foreach (Control c in limits.Controls.Cast<Control>().Concat(time.Controls.Cast<Control>()).Append(schedule).Append(apps)) c.Enabled = !locked;
@@ -253,7 +253,7 @@ public sealed partial class MainForm
         var (mode, blocked, allowed) = await _ctx.WithLocalDevice(c => Task.FromResult(AppPickerRules.Start(c.State.RestrictionMode, c.State.ManagedApps)));
         var apps = await Task.Run(ChildService.InstalledApps);
         if (AppPickerDialog.Show(this, T("settings.pick_apps"), apps, blocked, allowed, mode, null) is { } picked)
-            await p.Send("UPDATE_APP_POLICY", p.ThisDeviceId, AppPickerRules.Payload(picked.Item1, picked.Item4));
+            await p.Send(CommandTypes.UpdateAppPolicy, p.ThisDeviceId, AppPickerRules.Payload(picked.Item1, picked.Item4));
     }
 
     /// <summary>Another device's limited apps, read-only: they are changed on that device itself.</summary>
