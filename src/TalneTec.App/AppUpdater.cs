@@ -65,13 +65,13 @@ public static class AppUpdater
                 return;
             }
             Diag.Log("UPDATE_OFFER", "có bản " + offer.Version);
-            var ok = MessageBox.Show(owner,
+            var answer = MessageBox.Show(owner,
                 TalneTec.Core.DesktopText.T("update.ask",
                     ("version", offer.Version),
                     ("current", CurrentVersion),
                     ("notes", offer.Notes.Length > 0 ? offer.Notes + "\n" : "")),
                 "TalneTec", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (ok != DialogResult.Yes) return;
+            if (answer != DialogResult.Yes) return;
             await InstallAsync(offer);
         }
         catch (Exception ex)

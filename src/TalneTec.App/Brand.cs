@@ -75,15 +75,15 @@ public static class Brand
             b.FlatAppearance.BorderColor = Ink;
         };
         // Wider action labels wrap to 2 lines instead of clipping.
-        void menhGia()
+        void FitHeight()
         {
             int avail = b.Width - 24 - (b.Image is { } im ? im.Width + 6 : 0);
-            int cao = TextRenderer.MeasureText(b.Text, b.Font).Width > avail && avail > 40 ? 64 : 48;
-            if (b.Height != cao && !b.AutoSize) b.Height = cao;
+            int height = TextRenderer.MeasureText(b.Text, b.Font).Width > avail && avail > 40 ? 64 : 48;
+            if (b.Height != height && !b.AutoSize) b.Height = height;
         }
-        b.TextChanged += (_, _) => menhGia();
-        b.SizeChanged += (_, _) => menhGia();
-        void tron()
+        b.TextChanged += (_, _) => FitHeight();
+        b.SizeChanged += (_, _) => FitHeight();
+        void RoundCorners()
         {
             using var path = new System.Drawing.Drawing2D.GraphicsPath();
             int w = b.Width, h = b.Height;
@@ -94,8 +94,8 @@ public static class Brand
             path.CloseFigure();
             b.Region = new Region(path);
         }
-        b.SizeChanged += (_, _) => tron();
-        tron();
+        b.SizeChanged += (_, _) => RoundCorners();
+        RoundCorners();
         return b;
     }
 
@@ -131,10 +131,10 @@ public static class Brand
     /// <summary>Puts an icon, tinted to the button's text color, before the button's text.</summary>
     public static Button WithIcon(this Button b, string name)
     {
-        var i = Icon(name, b.ForeColor);
-        if (i != null)
+        var icon = Icon(name, b.ForeColor);
+        if (icon != null)
         {
-            b.Image = i;
+            b.Image = icon;
             b.TextImageRelation = System.Windows.Forms.TextImageRelation.ImageBeforeText;
             b.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
             b.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
@@ -148,7 +148,7 @@ public static class Brand
 
     public static Label Label(string text, Font font = null, Color? color = null)
     {
-        var l = new Label
+        return new Label
         {
             Text = text,
             AutoSize = true,
@@ -158,7 +158,6 @@ public static class Brand
             Margin = new Padding(4, 4, 4, 8),
             BackColor = Color.Transparent,
         };
-        return l;
     }
 }
 

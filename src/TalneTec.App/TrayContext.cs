@@ -243,8 +243,8 @@ public sealed class TrayContext : ApplicationContext
             return;
         }
         if (!await _form.ShowUserPinDialog(forSelf: true)) return;
-        var enrolled = await _parent.SelfEnroll();
-        if (enrolled != null) { MessageBox.Show(owner, enrolled, "TalneTec"); return; }
+        var enrollError = await _parent.SelfEnroll();
+        if (enrollError != null) { MessageBox.Show(owner, enrollError, "TalneTec"); return; }
         await WithLocalDevice(async c => { await c.RefreshVerifiers(force: true); return true; });
         ResumeBorrowing("lend-this-device");
         ShowNotice("TalneTec", DesktopText.T("lend.started"));

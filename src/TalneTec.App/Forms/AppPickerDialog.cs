@@ -19,9 +19,9 @@ public static class AppPickerDialog
     {
         var normalized = text.Normalize(NormalizationForm.FormD);
         var sb = new StringBuilder(normalized.Length);
-        foreach (var found in normalized)
-            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(found) != System.Globalization.UnicodeCategory.NonSpacingMark)
-                sb.Append(found);
+        foreach (var c in normalized)
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                sb.Append(c);
         return sb.ToString().Replace('đ', 'd').Replace('Đ', 'D').ToLowerInvariant();
     }
 
@@ -171,10 +171,10 @@ public static class AppPickerDialog
         (List<string>, List<string>, List<string>, string)? result = null;
         save.Click += (_, _) =>
         {
-            var bl = Cur().Where(x => !AppRestrictionPolicy.IsProtected(x)).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
+            var managed = Cur().Where(x => !AppRestrictionPolicy.IsProtected(x)).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
             if (!Dirty()) return;
-            if (bl.Count == 0 && MessageBox.Show(f, DesktopText.T("picker.confirm_clear"), DesktopText.T("picker.save_title"), MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-            result = (bl, blocklistSet.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), allowlistSet.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), currentMode);
+            if (managed.Count == 0 && MessageBox.Show(f, DesktopText.T("picker.confirm_clear"), DesktopText.T("picker.save_title"), MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+            result = (managed, blocklistSet.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), allowlistSet.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList(), currentMode);
             f.Close();
         };
         cancel.Click += (_, _) => f.Close();
